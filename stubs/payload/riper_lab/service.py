@@ -52,6 +52,10 @@ class Service:
             sys.stdout.write(json.dumps(message) + "\n")
             sys.stdout.flush()
 
+    def notice(self, message):
+        """A command refused, or a save that failed: message is a catalog key of the window."""
+        self.emit({"type": "notice", "message": message})
+
     def save(self):
         with self.lock:
             try:
@@ -59,7 +63,7 @@ class Service:
                     json.dump({"settings": self.settings, "jobs": list(self.jobs.values())}, handle)
                 os.replace(self.path + ".tmp", self.path)
             except OSError:
-                self.emit({"type": "notice", "message": "noticeSave"})
+                self.notice("noticeSave")
 
     def snapshot(self):
         self.emit({"type": "snapshot", "jobs": list(self.jobs.values()), "settings": self.settings, "paused": self.paused})
@@ -184,11 +188,11 @@ class Service:
         if name == "add":
             links = command["links"]
             if len(links) > 1000:
-                return self.emit({"type": "notice", "message": "tooMany"})
+                return self.notice("tooMany")
             for link in links:
                 parts = urllib.parse.urlsplit(link)
                 if parts.scheme not in ("http", "https") or not parts.hostname:
-                    self.emit({"type": "notice", "message": "noticeLinks"})
+                    self.notice("noticeLinks")
                     continue
                 self.add(link, os.path.splitext(os.path.basename(parts.path.rstrip("/")))[0] or parts.hostname, command["format"])
         elif name == "import_file":
@@ -227,14 +231,14 @@ class Service:
                 os.makedirs(destination, exist_ok=True)
                 self.settings["destination"] = destination
             except OSError:
-                self.emit({"type": "notice", "message": "destination"})
+                self.notice("destination")
             self.settings["concurrency"] = min(max(int(command["concurrency"]), 1), 10)
             return self.settings_changed()
         elif name == "shutdown":
             self.save()
             os._exit(0)
         else:
-            return self.emit({"type": "notice", "message": "unknownError"})
+            return self.notice("unknownError")
         self.pump()
 
 
@@ -256,7 +260,7 @@ def main():
             try:
                 service.handle(json.loads(line))
             except (ValueError, KeyError, TypeError, AttributeError):
-                service.emit({"type": "notice", "message": "unknownError"})
+                service.notice("unknownError")
     service.save()
 
 
