@@ -73,8 +73,8 @@ public sealed class JobViewModel : INotifyPropertyChanged
                 // "metadata2" from matching. Only existing .png files under the metadata folder
                 // are loaded.
                 var preview = Path.GetFullPath(path);
-                var base_ = Path.GetFullPath(Path.Combine(dataDirectory, "metadata")) + Path.DirectorySeparatorChar;
-                if (preview.StartsWith(base_, StringComparison.OrdinalIgnoreCase) && preview.EndsWith(".png", StringComparison.OrdinalIgnoreCase) && File.Exists(preview))
+                var metadataFolder = Path.GetFullPath(Path.Combine(dataDirectory, "metadata")) + Path.DirectorySeparatorChar;
+                if (preview.StartsWith(metadataFolder, StringComparison.OrdinalIgnoreCase) && preview.EndsWith(".png", StringComparison.OrdinalIgnoreCase) && File.Exists(preview))
                 {
                     var image = new System.Windows.Media.Imaging.BitmapImage();
                     // OnLoad reads the file fully at EndInit so it is not held open. A 208-pixel

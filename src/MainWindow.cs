@@ -233,12 +233,12 @@ public partial class MainWindow : Window
 
     private void RefreshSummary()
     {
-        var done = Jobs.Count(j => j.State == "running" || j.State == "cancelling");
+        var running = Jobs.Count(j => j.State == "running" || j.State == "cancelling");
         var remaining = Jobs.Count(j => j.State == "queued" || j.State == "interrupted" || j.State == "source");
         var succeeded = Jobs.Count(j => j.State == "succeeded");
         SummaryText.Text = Jobs.Count == 0
             ? Localization.T("emptySummary")
-            : Localization.T("summary", done, remaining, succeeded, Jobs.Count);
+            : Localization.T("summary", running, remaining, succeeded, Jobs.Count);
         EmptyState.Visibility = Jobs.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         ClearButton.IsEnabled = ready && Jobs.Count > 0;
         ClearCompletedButton.IsEnabled = ready && succeeded > 0;

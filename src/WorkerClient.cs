@@ -24,9 +24,9 @@ public sealed class WorkerClient
     {
         foreach (string path in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
         if (!string.IsNullOrWhiteSpace(path)) {
-            string city = Path.Combine(path.Trim('"'), "python.exe");
-            if (File.Exists(city) && !city.Contains("WindowsApps", StringComparison.OrdinalIgnoreCase))
-                return city;
+            string python = Path.Combine(path.Trim('"'), "python.exe");
+            if (File.Exists(python) && !python.Contains("WindowsApps", StringComparison.OrdinalIgnoreCase))
+                return python;
         }
         foreach (string candidate in new[] { @"C:\Python315\python.exe", @"C:\Python314\python.exe", @"C:\Python313\python.exe", @"C:\Python312\python.exe", @"C:\Python311\python.exe" })
         if (File.Exists(candidate)) return candidate;
