@@ -155,12 +155,12 @@ public sealed class AppearanceManager
     /// </summary>
     public bool Save()
     {
-        var backupPath = settingsPath + ".tmp-" + Guid.NewGuid().ToString("N");
+        var temporaryPath = settingsPath + ".tmp-" + Guid.NewGuid().ToString("N");
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(settingsPath)!);
-            File.WriteAllText(backupPath, JsonSerializer.Serialize(new { theme = Current }));
-            File.Move(backupPath, settingsPath, true);
+            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(new { theme = Current }));
+            File.Move(temporaryPath, settingsPath, true);
             return true;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return false; }
@@ -168,7 +168,7 @@ public sealed class AppearanceManager
         {
             // The temporary file exists here only if the move did not happen. Cleanup errors are
             // swallowed so they cannot change the result.
-            try { if (File.Exists(backupPath)) File.Delete(backupPath); }
+            try { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         }
@@ -196,7 +196,7 @@ public sealed class AppearanceSlider : Slider
         return Math.Abs(position - Slate) <= radius ? Slate : position;
     }
 
-    protected override void OnThumbDragDelta(System.Windows.Controls.Primitives.DragDeltaEventArgs e)
+    protected override void OnThumbDragDelta(DragDeltaEventArgs e)
     {
         var track = SliderTrack;
         // Only drags of this slider's own thumb are snapped.

@@ -89,18 +89,18 @@ public static class Localization
         // Without a settings path the change is applied but never saved, and still reports
         // success.
         if (!persist || settingsPath == null) return true;
-        var backupPath = settingsPath + ".tmp-" + Guid.NewGuid().ToString("N");
+        var temporaryPath = settingsPath + ".tmp-" + Guid.NewGuid().ToString("N");
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(settingsPath)!);
-            File.WriteAllText(backupPath, JsonSerializer.Serialize(new { language = code }));
-            File.Move(backupPath, settingsPath, true);
+            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(new { language = code }));
+            File.Move(temporaryPath, settingsPath, true);
             return true;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return false; }
         finally
         {
-            try { if (File.Exists(backupPath)) File.Delete(backupPath); }
+            try { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         }
